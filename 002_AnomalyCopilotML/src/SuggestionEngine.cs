@@ -70,7 +70,7 @@ namespace AnomalyCopilot.ML
             }
 
             // Get available actions for RL
-            var availableActions = markovPredictions.Select(p => p.ComponentType).ToList();
+            var availableActions = markovPredictions.Select(p => p.Component).ToList();
             
             // Get RL Q-values for context
             var rlActionValues = _rlAgent.GetActionValues(contextSignature, availableActions);

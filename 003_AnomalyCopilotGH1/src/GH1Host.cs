@@ -46,7 +46,7 @@ namespace AnomalyCopilot.GH1
         /// <summary>
         /// Gets the host kind.
         /// </summary>
-        public HostKind Kind => HostKind.GrasshopperOne;
+        public HostKind Kind => HostKind.GH1;
 
         /// <summary>
         /// Gets whether the host is ready for interaction.

@@ -16,7 +16,7 @@ namespace AnomalyCopilot.ML.Persistence
         private readonly string _connectionString;
         private const int SchemaVersion = 1;
 
-        public SqliteDataStore(string databasePath)
+        public SqliteDataStore(string databasePath = null)
         {
             // Only the default location gets its directory created. A caller-supplied path must
             // point into an existing folder or opening fails.

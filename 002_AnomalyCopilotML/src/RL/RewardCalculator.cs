@@ -24,14 +24,14 @@ namespace AnomalyCopilot.ML.RL
         {
             var baseReward = feedbackType switch
             {
-                FeedbackType.Accepted => AcceptReward,
-                FeedbackType.Rejected => RejectReward,
-                FeedbackType.Ignored => IgnoreReward,
+                FeedbackType.Accept => AcceptReward,
+                FeedbackType.Reject => RejectReward,
+                FeedbackType.Ignore => IgnoreReward,
                 _ => 0.0
             };
 
             // Bonus for accepting non-seed suggestions (original discoveries)
-            if (feedbackType == FeedbackType.Accepted && !isSeedSuggestion)
+            if (feedbackType == FeedbackType.Accept && !isSeedSuggestion)
             {
                 return baseReward + SeedAcceptBonus;
             }
@@ -52,7 +52,7 @@ namespace AnomalyCopilot.ML.RL
 
             // Persistence and connection bonuses count only for accepted suggestions; rejected or
             // ignored suggestions keep their base reward.
-            if (feedbackType != FeedbackType.Accepted)
+            if (feedbackType != FeedbackType.Accept)
             {
                 return baseReward;
             }
