@@ -112,6 +112,20 @@ namespace AnomalyCopilot.ML
 
         public async Task RecordUserActionAsync(UserAction action)
         {
+            // An added component teaches the Markov chain the step from the component added
+            // before it in the same session, as both were logged.
+            if (action.ActionType == ActionType.ComponentAdded)
+            {
+                var previous = (await _dataStore.GetSessionActionsAsync(action.SessionId))
+                    .LastOrDefault(a => a.ActionType == ActionType.ComponentAdded);
+                var context = new ComponentContext();
+                if (previous != null)
+                {
+                    context.RecentComponents.Add(new ComponentInfo { TypeName = previous.ComponentType, Category = previous.ComponentCategory });
+                }
+                await _markovPredictor.LearnTransitionAsync(context, new ComponentInfo { TypeName = action.ComponentType, Category = action.ComponentCategory });
+            }
+
             // Log the user action
             await _dataStore.LogUserActionAsync(action);
         }

@@ -240,5 +240,30 @@ namespace AnomalyCopilot.Tests
             Assert.Equal(0.4, engine.GetConfidenceThreshold());
             Assert.False((await engine.PredictNextComponentsAsync(context))[0].IsSeedSuggestion);
         }
+
+        [Fact]
+        public async Task EngineLearnsEachAdditionFromThePreviousOneInItsSession()
+        {
+            var store = await NewStore();
+            var table = new QTable();
+            var engine = new SuggestionEngine(store, table, new RLAgent(table));
+            UserAction Added(string session, string type) => new UserAction { SessionId = session, ActionType = ActionType.ComponentAdded, ComponentType = type, ComponentCategory = "Curve" };
+
+            await engine.RecordUserActionAsync(Added("s1", "A"));
+            await engine.RecordUserActionAsync(Added("s2", "X"));
+            await engine.RecordUserActionAsync(new UserAction { SessionId = "s1", ActionType = ActionType.WireConnected });
+            await engine.RecordUserActionAsync(Added("s1", "B"));
+
+            Assert.Equal(1, await store.GetTotalTransitionCountAsync());
+            Assert.Equal(1.0, await store.GetTransitionCountAsync("A", "B"), 3);
+            Assert.Equal(3, (await store.GetSessionActionsAsync("s1")).Count);
+        }
+
+        [Fact]
+        public void SeedComponentsAreThoseOfTheSeedTransitions()
+        {
+            Assert.True(SeedData.IsSeedComponent("Divide Surface"));
+            Assert.False(SeedData.IsSeedComponent("Unknown"));
+        }
     }
 }

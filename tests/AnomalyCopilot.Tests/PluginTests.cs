@@ -3,12 +3,16 @@ using AnomalyCopilot.Example;
 using AnomalyCopilot.GH1;
 using AnomalyCopilot.GH1.Components;
 using AnomalyCopilot.ML.Persistence;
+using Grasshopper;
 using Grasshopper.Kernel;
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Xunit;
 
 namespace AnomalyCopilot.Tests
@@ -32,6 +36,25 @@ namespace AnomalyCopilot.Tests
 
         private Task<List<UserAction>> Logged() => new SqliteDataStore().GetSessionActionsAsync(_document.DocumentID.ToString());
 
+        private void Run(params string[] commands) => Array.ForEach(commands, c => Program.Run(c, _document));
+
+        /// <summary>
+        /// Adds Curve then Divide, so that the pair is learned, and Curve again, which shows Divide.
+        /// </summary>
+        private void ShowGhost() => Run("add Curve", "add Divide", "add Curve");
+
+        /// <summary>
+        /// The pixel at (x, y) of the painted canvas; the ghost is drawn at (150, 0), 100 by 40.
+        /// </summary>
+        private static Color Painted(int x = 155, int y = 20)
+        {
+            using (var bitmap = new Bitmap(300, 60))
+            {
+                Instances.ActiveCanvas.Paint(bitmap);
+                return bitmap.GetPixel(x, y);
+            }
+        }
+
         [Fact]
         public async Task StartedPluginLogsAddedComponentsAndSolvesItsInfoComponent()
         {
@@ -47,6 +70,77 @@ namespace AnomalyCopilot.Tests
             Assert.Equal("AnomalyCopilot v0.1.2-alpha", outputs[0]);
             Assert.StartsWith("Local AI-powered", (string)outputs[1]);
             Assert.StartsWith("Phase 0", (string)outputs[2]);
+        }
+
+        [Fact]
+        public void LearnedPairShowsItsGhostOnThePaintedCanvas()
+        {
+            Run("add Curve", "add Divide");
+            Assert.Equal(0, Painted().A);
+
+            Run("add Curve");
+            var badge = Painted(222, 1);
+            Assert.NotEqual(0, Painted().A);
+            Assert.True(badge.G > badge.R, "a learned pair is shown with high confidence");
+        }
+
+        [Fact]
+        public async Task TabPlacesTheGhostAndRecordsAnAccept()
+        {
+            ShowGhost();
+            Thread.Sleep(1100);
+            Instances.ActiveCanvas.PressKey(Keys.Tab);
+
+            var placed = _document.Objects.Last();
+            Assert.Equal((4, typeof(Divide), new PointF(150, 0)), (_document.Objects.Count, placed.GetType(), placed.Attributes.Pivot));
+            var feedback = Assert.Single(await new SqliteDataStore().GetUnprocessedFeedbackAsync());
+            Assert.Equal((FeedbackType.Accept, 1.0, typeof(Divide).FullName), (feedback.Feedback, feedback.Reward, feedback.SuggestedComponent));
+            Assert.Equal(0, Painted().A);
+        }
+
+        [Fact]
+        public async Task EscRecordsARejectAndHidesTheGhost()
+        {
+            ShowGhost();
+            Instances.ActiveCanvas.PressKey(Keys.Escape);
+
+            var feedback = Assert.Single(await new SqliteDataStore().GetUnprocessedFeedbackAsync());
+            Assert.Equal((FeedbackType.Reject, -0.5, typeof(Divide).FullName), (feedback.Feedback, feedback.Reward, feedback.SuggestedComponent));
+            Assert.Equal(0, Painted().A);
+            Assert.Equal(3, _document.Objects.Count);
+        }
+
+        [Fact]
+        public void CtrlSpaceSuggestsFromTheCanvas()
+        {
+            Run("add Curve", "add Divide");
+            Assert.Equal(0, Painted().A);
+
+            Instances.ActiveCanvas.PressKey(Keys.Control | Keys.Space);
+            Assert.NotEqual(0, Painted().A);
+        }
+
+        [Fact]
+        public async Task DeletedComponentIsLoggedAndHidesTheGhost()
+        {
+            ShowGhost();
+            var deleted = (IGH_Component)_document.Objects[1];
+            Run("delete 1");
+
+            var logged = (await Logged()).Last();
+            Assert.Equal((ActionType.ComponentDeleted, deleted.InstanceGuid.ToString(), typeof(Divide).FullName), (logged.ActionType, logged.ComponentGuid, logged.ComponentType));
+            Assert.Equal(0, Painted().A);
+        }
+
+        [Fact]
+        public async Task WireIsLoggedWithBothComponents()
+        {
+            Run("add Curve", "add Divide", "wire 0 1");
+
+            var logged = (await Logged()).Last();
+            Assert.Equal(ActionType.WireConnected, logged.ActionType);
+            Assert.Equal(_document.Objects[0].InstanceGuid.ToString(), logged.SourceComponentGuid);
+            Assert.Equal(_document.Objects[1].InstanceGuid.ToString(), logged.TargetComponentGuid);
         }
     }
 }

@@ -160,15 +160,19 @@ namespace AnomalyCopilot.Core.Services
             if (_currentSuggestion == null)
                 return;
 
+            // The component placed below is itself an addition, which may replace the current
+            // suggestion, so the accepted one is kept for its feedback.
+            var suggestion = _currentSuggestion;
+
             // Materialize the ghost into the canvas
-            _host.MaterializeSuggestion(_currentSuggestion);
+            _host.MaterializeSuggestion(suggestion);
 
             // Record as positive feedback
             var feedback = new SuggestionFeedback
             {
-                SuggestionId = _currentSuggestion.SuggestionId,
-                ContextSignature = _currentSuggestion.ContextSignature,
-                SuggestedComponent = _currentSuggestion.ComponentType,
+                SuggestionId = suggestion.SuggestionId,
+                ContextSignature = suggestion.ContextSignature,
+                SuggestedComponent = suggestion.ComponentType,
                 Feedback = FeedbackType.Accept,
                 Reward = 1.0,
                 SessionId = _host.SessionId

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 namespace AnomalyCopilot.ML.Training
 {
@@ -89,7 +90,7 @@ namespace AnomalyCopilot.ML.Training
         /// </summary>
         public static bool IsSeedComponent(string componentType)
         {
-            return false;
+            return GetSeedTransitions().Any(t => t.FromComponent == componentType || t.ToComponent == componentType);
         }
     }
 }

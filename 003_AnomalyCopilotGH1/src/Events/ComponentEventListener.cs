@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Grasshopper.Kernel;
 using AnomalyCopilot.Core.Models;
 
@@ -44,6 +45,12 @@ namespace AnomalyCopilot.GH1.Events
             {
                 if (obj is IGH_Component component)
                 {
+                    // Wires made to this component's inputs are reported from their change events.
+                    foreach (var input in component.Params.Input)
+                    {
+                        input.ObjectChanged += OnInputChanged;
+                    }
+
                     var componentInfo = MapComponent(component);
                     // The context is read after the object is already in the document, so the new
                     // component can appear among the recent ones.
@@ -65,6 +72,24 @@ namespace AnomalyCopilot.GH1.Events
                         component.GetType().FullName ?? "Unknown");
                 }
             }
+        }
+
+        private void OnInputChanged(object sender, GH_ObjectChangedEventArgs e)
+        {
+            // The newest source of an input is the wire just made; both ends must be components on
+            // the document.
+            if (e.Type != GH_ObjectEventType.Sources || !(sender is IGH_Param input) || input.Sources.Count == 0)
+                return;
+
+            var source = input.Sources.Last();
+            var components = _document.Objects.OfType<IGH_Component>().ToList();
+            var sourceComponent = components.FirstOrDefault(c => c.Params.Output.Contains(source));
+            var targetComponent = components.FirstOrDefault(c => c.Params.Input.Contains(input));
+            if (sourceComponent == null || targetComponent == null)
+                return;
+
+            _host.RaiseWireConnected(sourceComponent.InstanceGuid.ToString(), targetComponent.InstanceGuid.ToString(),
+                source.Name, input.Name);
         }
 
         private void OnSettingsChanged(object sender, GH_DocSettingsEventArgs e)

@@ -36,10 +36,10 @@ namespace AnomalyCopilot.GH1.Rendering
             if (_conduit == null)
             {
                 _conduit = new GhostDisplayConduit(this);
+                // The conduit draws in OnCanvasPaint, so it is attached to the active canvas once.
+                _conduit.AttachToCanvas(Grasshopper.Instances.ActiveCanvas);
             }
 
-            // Enabling the conduit does not attach it to the canvas, so drawing also depends on
-            // OnCanvasPaint being subscribed.
             _conduit.Enabled = true;
 
             // Invalidate canvas to trigger redraw
