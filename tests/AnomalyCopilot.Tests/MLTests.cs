@@ -65,6 +65,9 @@ namespace AnomalyCopilot.Tests
             Assert.Equal(Math.Exp(-Math.Log(2) / 14), await store.GetTransitionCountAsync("A", "B"), 3);
             Assert.Equal(1.0, await store.GetTransitionCountAsync("A", "C"), 3);
             Assert.NotNull(await store.GetMetadataAsync("last_decay_run"));
+
+            await Record(store, "A", "B", 1);
+            Assert.Equal(2 * Math.Exp(-Math.Log(2) / 14) + 1, await store.GetTransitionCountAsync("A", "B"), 3);
         }
 
         [Fact]
@@ -132,6 +135,8 @@ namespace AnomalyCopilot.Tests
             Assert.Equal("a", agent.SelectAction("s", new List<string> { "b", "a" }));
             Assert.Equal("b", agent.SelectAction("s", new List<string> { "b", "c" }));
             Assert.Throws<ArgumentException>(() => agent.SelectAction("s", new List<string>()));
+            table.SetQValue("penalised", "a", -0.5);
+            Assert.Equal("c", agent.SelectAction("penalised", new List<string> { "a", "c" }));
 
             agent.DecayEpsilon();
             Assert.Equal(agent.EpsilonMin, agent.GetExplorationRate());
@@ -190,6 +195,7 @@ namespace AnomalyCopilot.Tests
             File.WriteAllText(store.FilePath, "{ not json");
             var defaults = await store.LoadAsync();
             Assert.Equal((0, 0.2), (defaults.UpdateCount, defaults.Hyperparameters.Epsilon));
+            Assert.Contains(Directory.GetFiles(folder, "qtable.json.backup.*.json"), f => File.ReadAllText(f) == "{ not json");
         }
 
         [Fact]

@@ -42,8 +42,8 @@ namespace AnomalyCopilot.ML.Persistence
         /// </summary>
         public async Task<QTableData> LoadAsync()
         {
-            // A missing file, unreadable JSON or a null result each yields defaults, so a corrupt
-            // file is silently replaced on the next save.
+            // A missing file, unreadable JSON or a null result each yields defaults. An unreadable
+            // file is first kept as a backup, so the next save does not lose what it held.
             if (!File.Exists(_filePath))
             {
                 return new QTableData();
@@ -57,8 +57,9 @@ namespace AnomalyCopilot.ML.Persistence
             }
             catch (Exception ex)
             {
-                // Log error and return empty data
+                // Log error, keep the file as a backup and return empty data
                 Console.WriteLine("Error loading Q-table: " + ex.Message);
+                await BackupAsync();
                 return new QTableData();
             }
         }

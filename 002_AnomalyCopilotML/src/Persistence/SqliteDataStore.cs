@@ -141,7 +141,8 @@ namespace AnomalyCopilot.ML.Persistence
             if (await reader.ReadAsync())
             {
                 var id = reader.GetInt64(0);
-                var count = reader.GetInt32(1);
+                // A decayed Count is fractional, so it is read whole as a double.
+                var count = reader.GetDouble(1);
                 reader.Close();
 
                 var updateSql = "UPDATE Transitions SET Count = @count, LastSeen = @now WHERE Id = @id";

@@ -59,6 +59,10 @@ namespace AnomalyCopilot.ML.RL
                 .Where(a => availableActions.Contains(a.Action))
                 .FirstOrDefault();
 
+            // An untried action reads as 0.0, so it beats a best stored value below zero.
+            if (bestAction.QValue < 0)
+                bestAction.Action = availableActions.FirstOrDefault(a => rankedActions.All(r => r.Action != a)) ?? bestAction.Action;
+
             // If no ranked action is available, FirstOrDefault returns a default tuple whose
             // Action is null, which falls back to a random choice.
             return bestAction.Action ?? availableActions[_random.Next(availableActions.Count)];
