@@ -123,8 +123,6 @@ namespace AnomalyCopilot.Example
                 case "paint" when argument.Length > 0:
                     using (var bitmap = new Bitmap(400, 200))
                     {
-                        using (var graphics = Graphics.FromImage(bitmap))
-                            graphics.Clear(Color.Gainsboro);
                         Instances.ActiveCanvas.Paint(bitmap);
                         bitmap.Save(argument, ImageFormat.Png);
                     }

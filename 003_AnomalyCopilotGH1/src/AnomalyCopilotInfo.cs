@@ -23,11 +23,11 @@ namespace AnomalyCopilot.GH1
                     // The manifest name is namespace plus folder plus file; renaming the folder or
                     // default namespace makes the lookup return null and the default icon appear.
                     var resourceName = "AnomalyCopilot.GH1.Resources.logo-24x24.png";
-                    using var stream = assembly.GetManifestResourceStream(resourceName);
+                    var stream = assembly.GetManifestResourceStream(resourceName);
                     if (stream != null)
                     {
                         // GDI+ expects the source stream to stay open for the Bitmap's lifetime,
-                        // yet the using block closes it here.
+                        // so it is not disposed here.
                         return new Bitmap(stream);
                     }
                 }

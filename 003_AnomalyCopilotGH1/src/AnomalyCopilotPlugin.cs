@@ -17,7 +17,7 @@ namespace AnomalyCopilot.GH1
     {
         /// <summary>
         /// All state is static, so one host, coordinator and trainer serve the whole process; the
-        /// first document to arrive wins and later documents are not wired up.
+        /// first document to start without error wins and later documents are not wired up.
         /// </summary>
         private static GH1Host _host;
         private static SuggestionCoordinator _coordinator;
@@ -35,26 +35,24 @@ namespace AnomalyCopilot.GH1
             // of services when a canvas was already active at load.
             if (activeCanvas?.Document != null && !_initialized)
             {
-                Initialize(activeCanvas.Document);
-                // The flag is set even when Initialize swallowed an exception, so a failed start
-                // is not retried for later documents.
-                _initialized = true;
+                // The flag is set only when Initialize succeeded, so a failed start is tried again
+                // for the next document.
+                _initialized = Initialize(activeCanvas.Document);
             }
 
             return GH_LoadingInstruction.Proceed;
         }
 
         /// <summary>
-        /// Only the first non-null document initializes; the subscription stays in place but does
-        /// nothing afterwards.
+        /// Only the first non-null document that initializes without error is wired up; the
+        /// subscription stays in place but does nothing afterwards.
         /// </summary>
         private static void OnDocumentAdded(GH_DocumentServer sender, GH_Document doc)
         {
             // Initialize when first document is added
             if (!_initialized && doc != null)
             {
-                Initialize(doc);
-                _initialized = true;
+                _initialized = Initialize(doc);
             }
         }
 
@@ -63,7 +61,7 @@ namespace AnomalyCopilot.GH1
         /// injected before key handlers are registered, or keystrokes would find no coordinator and
         /// be ignored.
         /// </summary>
-        private static void Initialize(GH_Document document)
+        private static bool Initialize(GH_Document document)
         {
             try
             {
@@ -113,9 +111,12 @@ namespace AnomalyCopilot.GH1
 
                 // Register keyboard handlers
                 _host.RegisterKeyHandlers();
+                return true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Console.WriteLine($"AnomalyCopilot could not start: {ex.GetBaseException().Message}");
+                return false;
             }
         }
 

@@ -171,10 +171,9 @@ namespace AnomalyCopilot.GH1
                 Timestamp = DateTime.UtcNow
             };
 
-            // Extract the three objects with the largest Y position
+            // Extract the three objects added last; the document keeps them in the order added
             var recentObjs = _document.Objects
-                .OrderByDescending(obj => obj.Attributes.Pivot.Y)
-                .Take(3)
+                .Skip(Math.Max(0, _document.Objects.Count - 3))
                 .ToList();
 
             // Parameters and other non-component objects take slots in the three but are dropped,
@@ -190,8 +189,7 @@ namespace AnomalyCopilot.GH1
             // Set focus component (last in the collected list)
             if (context.RecentComponents.Any())
             {
-                // The focus is the last collected, which is the one with the smallest Y among the
-                // three.
+                // The focus is the last collected, which is the one added most recently.
                 context.FocusComponent = context.RecentComponents.Last();
                 // Check unfulfilled inputs for focus component
                 context.HasUnfulfilledInputs = HasUnfulfilledInputs(context.FocusComponent);
@@ -265,8 +263,8 @@ namespace AnomalyCopilot.GH1
 
         private bool HasUnfulfilledInputs(ComponentInfo componentInfo)
         {
-            // Simple heuristic: component has inputs defined and likely has unfulfilled ones
-            return componentInfo.InputTypes.Any();
+            // The per-input check already made when the component was mapped.
+            return componentInfo.HasUnfulfilledInputs;
         }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for Grasshopper 1's canvas (no registry serves it): it holds the document, raises key
-// and paint events when the host asks for them, and draws nothing of its own.
+// and paint events when the host asks for them, and draws only its background.
 using System;
 using System.Drawing;
 using System.Windows.Forms;
@@ -10,9 +10,11 @@ namespace Grasshopper.GUI.Canvas
     public class GH_Canvas
     {
         public delegate void CanvasPaintBeginEventHandler(GH_Canvas sender);
+        public delegate void CanvasPaintEndEventHandler(GH_Canvas sender);
 
         public event KeyEventHandler KeyDown;
         public event CanvasPaintBeginEventHandler CanvasPaintBegin;
+        public event CanvasPaintEndEventHandler CanvasPaintEnd;
         public event EventHandler Invalidated;
 
         public GH_Document Document { get; set; }
@@ -40,7 +42,8 @@ namespace Grasshopper.GUI.Canvas
         }
 
         /// <summary>
-        /// Paints the canvas into the bitmap: CanvasPaintBegin is raised with its Graphics.
+        /// Paints the canvas into the bitmap: CanvasPaintBegin is raised with its Graphics, then the
+        /// background is painted over the whole bitmap, then CanvasPaintEnd is raised.
         /// </summary>
         public void Paint(Bitmap bitmap)
         {
@@ -50,6 +53,8 @@ namespace Grasshopper.GUI.Canvas
                 try
                 {
                     CanvasPaintBegin?.Invoke(this);
+                    graphics.Clear(Color.Gainsboro);
+                    CanvasPaintEnd?.Invoke(this);
                 }
                 finally
                 {

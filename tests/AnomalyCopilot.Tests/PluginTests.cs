@@ -55,6 +55,11 @@ namespace AnomalyCopilot.Tests
             }
         }
 
+        /// <summary>
+        /// Whether the ghost's place differs from the painted background in a corner.
+        /// </summary>
+        private static bool GhostShown() => Painted() != Painted(299, 59);
+
         [Fact]
         public async Task StartedPluginLogsAddedComponentsAndSolvesItsInfoComponent()
         {
@@ -76,11 +81,11 @@ namespace AnomalyCopilot.Tests
         public void LearnedPairShowsItsGhostOnThePaintedCanvas()
         {
             Run("add Curve", "add Divide");
-            Assert.Equal(0, Painted().A);
+            Assert.False(GhostShown());
 
             Run("add Curve");
             var badge = Painted(222, 1);
-            Assert.NotEqual(0, Painted().A);
+            Assert.True(GhostShown());
             Assert.True(badge.G > badge.R, "a learned pair is shown with high confidence");
         }
 
@@ -95,7 +100,7 @@ namespace AnomalyCopilot.Tests
             Assert.Equal((4, typeof(Divide), new PointF(150, 0)), (_document.Objects.Count, placed.GetType(), placed.Attributes.Pivot));
             var feedback = Assert.Single(await new SqliteDataStore().GetUnprocessedFeedbackAsync());
             Assert.Equal((FeedbackType.Accept, 1.0, typeof(Divide).FullName), (feedback.Feedback, feedback.Reward, feedback.SuggestedComponent));
-            Assert.Equal(0, Painted().A);
+            Assert.False(GhostShown());
         }
 
         [Fact]
@@ -106,18 +111,56 @@ namespace AnomalyCopilot.Tests
 
             var feedback = Assert.Single(await new SqliteDataStore().GetUnprocessedFeedbackAsync());
             Assert.Equal((FeedbackType.Reject, -0.5, typeof(Divide).FullName), (feedback.Feedback, feedback.Reward, feedback.SuggestedComponent));
-            Assert.Equal(0, Painted().A);
+            Assert.False(GhostShown());
             Assert.Equal(3, _document.Objects.Count);
         }
 
         [Fact]
         public void CtrlSpaceSuggestsFromTheCanvas()
         {
-            Run("add Curve", "add Divide");
-            Assert.Equal(0, Painted().A);
+            Run("add Curve", "add Divide", "add Curve", "esc");
+            Assert.False(GhostShown());
 
             Instances.ActiveCanvas.PressKey(Keys.Control | Keys.Space);
-            Assert.NotEqual(0, Painted().A);
+            Assert.True(GhostShown());
+        }
+
+        [Fact]
+        public void HostContextHoldsTheLastThreeAddedAndTheFocusInputs()
+        {
+            Run("add Curve", "add Divide", "add Point", "add Line", "wire 2 3");
+            _document.Objects[0].Attributes.Pivot = new PointF(0, 500);
+
+            var context = new GH1Host(_document).GetCurrentContext();
+            Assert.Equal(new[] { typeof(Divide), typeof(Example.Point), typeof(Line) }.Select(t => t.FullName), context.RecentComponents.Select(c => c.TypeName));
+            Assert.Equal((typeof(Line).FullName, false), (context.FocusComponent.TypeName, context.HasUnfulfilledInputs));
+        }
+
+        [Fact]
+        public async Task FailedStartIsReportedAndTriedAgainForTheNextDocument()
+        {
+            AnomalyCopilotPlugin.Shutdown();
+            var notAFolder = Path.Combine(_folder, "file");
+            File.WriteAllText(notAFolder, string.Empty);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", notAFolder);
+            var console = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                Program.Start();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            Assert.Contains("AnomalyCopilot could not start", output.ToString());
+
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _folder);
+            var document = new GH_Document();
+            Instances.DocumentServer.AddDocument(document);
+            Program.Run("add Curve", document);
+            Assert.Single(await new SqliteDataStore().GetSessionActionsAsync(document.DocumentID.ToString()));
         }
 
         [Fact]
@@ -129,7 +172,7 @@ namespace AnomalyCopilot.Tests
 
             var logged = (await Logged()).Last();
             Assert.Equal((ActionType.ComponentDeleted, deleted.InstanceGuid.ToString(), typeof(Divide).FullName), (logged.ActionType, logged.ComponentGuid, logged.ComponentType));
-            Assert.Equal(0, Painted().A);
+            Assert.False(GhostShown());
         }
 
         [Fact]

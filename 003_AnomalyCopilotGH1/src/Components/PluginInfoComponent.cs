@@ -51,7 +51,7 @@ namespace AnomalyCopilot.GH1.Components
                 {
                     var assembly = Assembly.GetExecutingAssembly();
                     var resourceName = "AnomalyCopilot.GH1.Resources.logo-24x24.png";
-                    using var stream = assembly.GetManifestResourceStream(resourceName);
+                    var stream = assembly.GetManifestResourceStream(resourceName);
                     if (stream != null)
                     {
                         return new Bitmap(stream);

@@ -46,9 +46,9 @@ namespace AnomalyCopilot.GH1.Rendering
             if (canvas == null)
                 return;
 
-            // Drawing hooks the start of the canvas paint, so the ghost is drawn before the canvas
-            // paints its own content for that frame.
-            canvas.CanvasPaintBegin += OnCanvasPaint;
+            // Drawing hooks the end of the canvas paint, so the ghost is drawn over the canvas's
+            // own content for that frame.
+            canvas.CanvasPaintEnd += OnCanvasPaint;
         }
 
         /// <summary>
@@ -61,7 +61,7 @@ namespace AnomalyCopilot.GH1.Rendering
 
             // Must be called with the same canvas that was attached, or the handler stays
             // subscribed.
-            canvas.CanvasPaintBegin -= OnCanvasPaint;
+            canvas.CanvasPaintEnd -= OnCanvasPaint;
         }
 
         private void OnCanvasPaint(GH_Canvas sender)

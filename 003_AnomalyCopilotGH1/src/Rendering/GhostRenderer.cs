@@ -98,7 +98,7 @@ namespace AnomalyCopilot.GH1.Rendering
                 using (var font = new Font("Segoe UI", 8, FontStyle.Regular))
                 using (var textBrush = new SolidBrush(Color.White))
                 {
-                    var format = new StringFormat
+                    using var format = new StringFormat
                     {
                         Alignment = StringAlignment.Center,
                         LineAlignment = StringAlignment.Center
@@ -120,8 +120,8 @@ namespace AnomalyCopilot.GH1.Rendering
                     // P0 formats a fraction as a whole percent, for example 0.736 gives "74 %" by
                     // culture.
                     var confidenceText = $"{_currentSuggestion.Confidence:P0}";
-                    graphics.DrawString(confidenceText, font, badgeTextBrush, badgeBounds, 
-                        new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
+                    using var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+                    graphics.DrawString(confidenceText, font, badgeTextBrush, badgeBounds, format);
                 }
             }
             catch (Exception)
