@@ -12,10 +12,9 @@ namespace AnomalyCopilot.ML.RL
         public const double RejectReward = -0.5;
         public const double IgnoreReward = 0.0;
         /// <summary>
-        /// Despite the name, the 0.2 bonus applies to accepting a non-seed suggestion, giving 1.2
-        /// in total.
+        /// The 0.2 bonus applies to accepting a non-seed suggestion, giving 1.2 in total.
         /// </summary>
-        public const double SeedAcceptBonus = 0.2; // Bonus for accepting non-seed suggestions
+        public const double NonSeedAcceptBonus = 0.2; // Bonus for accepting non-seed suggestions
 
         /// <summary>
         /// Calculate reward based on feedback type
@@ -33,7 +32,7 @@ namespace AnomalyCopilot.ML.RL
             // Bonus for accepting non-seed suggestions (original discoveries)
             if (feedbackType == FeedbackType.Accept && !isSeedSuggestion)
             {
-                return baseReward + SeedAcceptBonus;
+                return baseReward + NonSeedAcceptBonus;
             }
 
             return baseReward;
