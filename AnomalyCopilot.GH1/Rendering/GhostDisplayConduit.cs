@@ -29,7 +29,6 @@ namespace AnomalyCopilot.GH1.Rendering
                 if (Instances.ActiveCanvas != null)
                 {
                     // In Grasshopper, we draw on the canvas directly, not here
-                    var graphics = e.Display;
                 }
             }
             catch (Exception)

@@ -420,7 +420,7 @@ namespace AnomalyCopilot.ML.Persistence
             // is exp(-0.693147 / 14) ≈ 0.9517 per run. Each call multiplies again whatever the
             // time since the last run, so the schedule of calls decides the real decay rate. Twice
             // in one day still applies 0.9517² ≈ 0.906 to stale rows.
-            var decayFactor = System.Math.Exp(-0.693147 * decayDays / 14.0);
+            var decayFactor = System.Math.Exp(-0.693147 * decayDays / TimeDecay.HalfLifeDays);
 
             using var command = new SqliteCommand(sql, connection);
             command.Parameters.AddWithValue("@decayFactor", decayFactor);

@@ -15,6 +15,5 @@ namespace Rhino.Display
 
     public class DrawEventArgs : EventArgs
     {
-        public object Display { get; }
     }
 }
